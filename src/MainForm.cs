@@ -156,7 +156,7 @@ namespace WelsaRio
             // These schemes have no host of their own and are used for in-page content, so they
             // are let through.
             if (u.Scheme == "about" || u.Scheme == "data" || u.Scheme == "blob") return true;
-            return u.Scheme == Uri.UriSchemeHttps && string.Equals(u.Host, SiteHost, StringComparison.OrdinalIgnoreCase);
+            return u.Scheme == new Uri(Home).Scheme && string.Equals(u.Host, SiteHost, StringComparison.OrdinalIgnoreCase);
         }
 
         static void OpenOutside(string url) {
@@ -170,8 +170,8 @@ namespace WelsaRio
 
         // ---- extension installer (copy, version-gated — never downgrades a newer install) ----
         void OnMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e) {
-            // Messages from frames or pages off the site are ignored.
-            if (!IsOurs(e.Source)) return;
+            // Messages from frames or pages off the site, or from about, data and blob pages, are ignored.
+            if (!IsOurs(e.Source) || new Uri(e.Source).Scheme != new Uri(Home).Scheme) return;
             string msg;
             // Messages that aren't plain strings throw here and are ignored.
             try { msg = e.TryGetWebMessageAsString(); } catch { return; }

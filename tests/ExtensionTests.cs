@@ -82,6 +82,7 @@ namespace WelsaRio.Tests
         [Fact]
         public void OtherMessagesGetNoReply() {
             Assert.Null(Post("ext-status", "https://elsewhere.example/"));
+            Assert.Null(Post("ext-install", "data:text/html,<p>x</p>"));
             Assert.Null(Post(42));
             Assert.Null(Post("ext-reinstall"));
         }
