@@ -31,6 +31,8 @@ namespace WelsaRio
         /// host along with the start page.
         /// </summary>
         static readonly string SiteHost = new Uri(Home).Host;
+        // The start page's scheme, worked out once in the same way.
+        static readonly string SiteScheme = new Uri(Home).Scheme;
         private const string ExtId = "com.welsario.presetapplicator";
 
         // The auto-updater. app.json = {"version":"X.Y.Z","sig":"<base64 PKCS1v1.5/SHA256 RSA signature
@@ -156,7 +158,7 @@ namespace WelsaRio
             // These schemes have no host of their own and are used for in-page content, so they
             // are let through.
             if (u.Scheme == "about" || u.Scheme == "data" || u.Scheme == "blob") return true;
-            return u.Scheme == new Uri(Home).Scheme && string.Equals(u.Host, SiteHost, StringComparison.OrdinalIgnoreCase);
+            return u.Scheme == SiteScheme && string.Equals(u.Host, SiteHost, StringComparison.OrdinalIgnoreCase);
         }
 
         static void OpenOutside(string url) {
@@ -171,7 +173,7 @@ namespace WelsaRio
         // ---- extension installer (copy, version-gated — never downgrades a newer install) ----
         void OnMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e) {
             // Messages from frames or pages off the site, or from about, data and blob pages, are ignored.
-            if (!IsOurs(e.Source) || new Uri(e.Source).Scheme != new Uri(Home).Scheme) return;
+            if (!IsOurs(e.Source) || new Uri(e.Source).Scheme != SiteScheme) return;
             string msg;
             // Messages that aren't plain strings throw here and are ignored.
             try { msg = e.TryGetWebMessageAsString(); } catch { return; }
