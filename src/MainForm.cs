@@ -184,9 +184,9 @@ namespace WelsaRio
                 else if (msg != "ext-status") return;
             } catch (Exception ex) { err = ex.Message; }
             // The status is read after the action, so the page sees its result.
-            string installed = InstalledVersion(ExtDest());
+            string installed = ExtensionVersion(ExtDest());
             web.CoreWebView2.PostWebMessageAsJson("{\"type\":\"ext\",\"installed\":" + Json(installed)
-                + ",\"edition\":" + Json(InstalledEdition(ExtDest())) + ",\"bundled\":" + Json(InstalledVersion(ExtSource()))
+                + ",\"edition\":" + Json(InstalledEdition(ExtDest())) + ",\"bundled\":" + Json(ExtensionVersion(ExtSource()))
                 + ",\"ae\":" + (AfterEffectsFound() ? "true" : "false") + ",\"error\":" + Json(err) + "}");
         }
 
@@ -212,7 +212,7 @@ namespace WelsaRio
         /// A version can only be made of digits and dots, so that new Version() below gets a string
         /// in its own form.
         /// </summary>
-        static string InstalledVersion(string dir) { return EditionFile(dir, "var VERSION = \"([0-9.]+)\""); }
+        static string ExtensionVersion(string dir) { return EditionFile(dir, "var VERSION = \"([0-9.]+)\""); }
         // edition.js tells which edition (lite or pro) is installed.
         static string InstalledEdition(string dir) { return EditionFile(dir, "var EDITION = \"(lite|pro)\""); }
 
@@ -229,7 +229,7 @@ namespace WelsaRio
         static void InstallExtension() {
             // Copy the bundled build whenever the installed copy isn't already a pro build and is missing or older.
             string src = ExtSource(), dest = ExtDest();
-            string srcVer = InstalledVersion(src), dstVer = InstalledVersion(dest);
+            string srcVer = ExtensionVersion(src), dstVer = ExtensionVersion(dest);
             // Without a bundled version nothing can be compared or copied.
             if (srcVer == null) throw new Exception("The extension files are missing from the app folder. Reinstall JW Vault.");
             string staleLite = Path.Combine(Path.GetDirectoryName(dest), ExtId + ".lite");
