@@ -137,8 +137,7 @@ namespace WelsaRio
                 try { await web.CoreWebView2.ExecuteScriptAsync(UpdateBanner(ver)); } catch { }
                 // Gives the banner time to show before the window closes.
                 await Task.Delay(2500);
-                var psi = new ProcessStartInfo(exePath, "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART") { UseShellExecute = false };
-                Process.Start(psi);
+                Process.Start(new ProcessStartInfo(exePath, "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART") { UseShellExecute = false });
                 // Closing lets the installer replace this executable while it runs.
                 Close();
             } catch { }                                                    // no network / bad feed / locked file: retry next launch
@@ -184,8 +183,7 @@ namespace WelsaRio
                 else if (msg != "ext-status") return;
             } catch (Exception ex) { err = ex.Message; }
             // The status is read after the action, so the page sees its result.
-            string installed = ExtensionVersion(ExtDest());
-            web.CoreWebView2.PostWebMessageAsJson("{\"type\":\"ext\",\"installed\":" + Json(installed)
+            web.CoreWebView2.PostWebMessageAsJson("{\"type\":\"ext\",\"installed\":" + Json(ExtensionVersion(ExtDest()))
                 + ",\"edition\":" + Json(InstalledEdition(ExtDest())) + ",\"bundled\":" + Json(ExtensionVersion(ExtSource()))
                 + ",\"ae\":" + (AfterEffectsFound() ? "true" : "false") + ",\"error\":" + Json(err) + "}");
         }
